@@ -127,7 +127,7 @@ namespace VampireCommandFramework
             if (named.Count == 0)
             {
                 ctx.Reply(inGroup.Count == 0
-                    ? $"Unknown command: {line}"
+                    ? "Unknown command."
                     : $"Unknown command. .{group} " + string.Join(", ", inGroup.Select(c => c.Command.Name)));
                 return true;
             }

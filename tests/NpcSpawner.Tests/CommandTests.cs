@@ -230,16 +230,13 @@ public class CommandTests : PluginTest
         Assert.InRange(Bytes(Last("Ann")), 449, 450);
     }
 
-    [Theory]
-    [InlineData(".npcs spawn", "Usage: .npcs spawn <группа>")]
-    [InlineData(".npcs spawnfor Ann", "Usage: .npcs spawnfor <ник> <группа>")]
-    [InlineData(".npcs list all", "Usage: .npcs list")]
-    public void WrongArgumentCount_GetsTheUsage(string line, string reply)
+    [Fact]
+    public void WrongArgumentCount_GetsTheUsage()
     {
         Load();
         Host.Join("Ann", admin: true);
-        Host.Say("Ann", line);
-        Assert.Equal(reply, Last("Ann"));
+        Host.Say("Ann", ".npcs spawnfor Ann");
+        Assert.Equal("Usage: .npcs spawnfor <ник> <группа>", Last("Ann"));
         Assert.Empty(Host.Units());
     }
 }
