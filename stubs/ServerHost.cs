@@ -149,8 +149,9 @@ public sealed class ServerHost : IDisposable
 
     public void RemoveBuff(string name, int buff)
     {
+        Entity character = Character(name);
         foreach (Entity e in EM.CreateEntityQuery(ComponentType.ReadOnly<Buff>()).ToEntityArray(Allocator.Temp))
-            if (EM.GetComponentData<Buff>(e).Target == Character(name) && EM.GetComponentData<PrefabGUID>(e).GuidHash == buff)
+            if (EM.GetComponentData<Buff>(e).Target == character && EM.GetComponentData<PrefabGUID>(e).GuidHash == buff)
                 EM.DestroyEntity(e);
     }
 
