@@ -26,6 +26,7 @@ public class Plugin : BasePlugin
     internal static Plugin                   Instance;
     internal static Harmony                  Harmony;
     internal static BepInEx.Logging.ManualLogSource Logger;
+    private static BasicAdminCheck           AdminCheck;
 
     public override void Load()
     {
@@ -66,7 +67,7 @@ public class Plugin : BasePlugin
         {
             // Added before RegisterAll so the admin check is in place when commands become
             // available.
-            CommandRegistry.Middlewares.Add(new BasicAdminCheck());
+            CommandRegistry.Middlewares.Add(AdminCheck = new BasicAdminCheck());
             Logger.LogInfo("[NpcSpawner] VCF admin-only middleware installed.");
         }
         catch (Exception e) { Logger.LogWarning($"[NpcSpawner] middleware not installed: {e.Message}"); }
@@ -89,6 +90,7 @@ public class Plugin : BasePlugin
     {
         try { SpawnerService.Shutdown(); }                catch (Exception e) { Logger.LogError(e); }
         try { CommandRegistry.UnregisterAssembly(); }     catch (Exception e) { Logger.LogError(e); }
+        try { CommandRegistry.Middlewares.Remove(AdminCheck); } catch (Exception e) { Logger.LogError(e); }
         try { Harmony?.UnpatchSelf(); }                   catch (Exception e) { Logger.LogError(e); }
         return true;
     }

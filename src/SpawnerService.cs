@@ -54,8 +54,9 @@ namespace NpcSpawner
         }
 
         /// <summary>
-        /// A pending lookup, queued once per prefab entry of a spawn call. The spawn call's result
-        /// is not used, so entities are found later by prefab id and distance from Center.
+        /// A pending lookup, queued once per prefab entry of a spawn call that spawned at least one
+        /// unit of it. The spawn call's result is not used, so entities are found later by prefab
+        /// id and distance from Center.
         /// </summary>
         private sealed class Pickup
         {
@@ -529,6 +530,7 @@ namespace NpcSpawner
 
                 // A failed position search stops only this prefab. The next prefab still gets its
                 // own 15 attempts per unit.
+                int before = total;
                 for (int k = 0; k < kv.Value; k++)
                 {
                     if (!TryFindFreePosition(center, group.RandomAround, out float2 flat))
@@ -540,7 +542,9 @@ namespace NpcSpawner
                 }
 
                 // The spawned units only appear a moment later, so they are looked up
-                // around the player shortly afterwards and added to this batch.
+                // around the player shortly afterwards and added to this batch. A prefab that
+                // spawned nothing queues no lookup, so it claims no natural NPCs nearby.
+                if (total == before) continue;
                 _pickups.Add(new Pickup
                 {
                     Guid = guid,
