@@ -106,12 +106,12 @@ internal static class SpawnConfig
         if (File.Exists(path)) return;
         // If the embedded resource is absent or unreadable, the minimal fallback is written,
         // giving an empty dictionary on load.
-        string? content = ReadResource(resourceName) ?? fallback;
+        string content = ReadResource(resourceName) ?? fallback;
         File.WriteAllText(path, content);
         Plugin.Logger.LogInfo($"[NpcSpawner] создан файл по умолчанию: {path}");
     }
 
-    private static string? ReadResource(string name)
+    private static string ReadResource(string name)
     {
         try
         {
