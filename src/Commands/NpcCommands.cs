@@ -139,12 +139,12 @@ namespace NpcSpawner.Commands
         {
             try
             {
-                var ue = ctx.Event.SenderUserEntity;
-                if (ue != Entity.Null && Svc.Ready && Svc.EM.Exists(ue) && Svc.EM.HasComponent<User>(ue))
+                var userEntity = ctx.Event.SenderUserEntity;
+                if (userEntity != Entity.Null && Svc.Ready && Svc.EM.Exists(userEntity) && Svc.EM.HasComponent<User>(userEntity))
                 {
-                    var ne = Svc.EM.GetComponentData<User>(ue).LocalCharacter._Entity;
-                    if (ne != Entity.Null && Svc.EM.Exists(ne))
-                        return ne;
+                    var character = Svc.EM.GetComponentData<User>(userEntity).LocalCharacter._Entity;
+                    if (character != Entity.Null && Svc.EM.Exists(character))
+                        return character;
                 }
             }
             catch { }
