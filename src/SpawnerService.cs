@@ -142,7 +142,7 @@ namespace NpcSpawner
             _initialized = false;
         }
 
-        /// <summary>Called every frame-ish by the MonoBehaviour.</summary>
+        /// <summary>Called after every ServerBootstrapSystem update (TickPatch).</summary>
         internal static void Tick()
         {
             if (!Svc.Ready) return;
